@@ -31,6 +31,14 @@ internal static class ShellLink
     }
 }
 
+// -- ShellLink (the shell's link object) ------------------------------
+
+[ComImport]
+[Guid("00021401-0000-0000-C000-000000000046")]
+internal class CShellLink
+{
+}
+
 // -- IShellLinkW -------------------------------------------------------
 
 [ComImport]
