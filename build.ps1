@@ -1,10 +1,13 @@
 # Builds PritaLix-Setup.exe with the app it installs embedded as its payload,
-# the stand-in for that app from stubs/.
+# and the stand-ins from stubs/ that let it run on Linux under Mono.
 # Run: dotnet tool restore; dotnet pwsh ./build.ps1
 $ErrorActionPreference = 'Stop'
 $PSNativeCommandUseErrorActionPreference = $true
 Set-Location $PSScriptRoot
 $build = New-Item -ItemType Directory -Force build
+
+# The shell's link object, reached by Mono through libole32.so.
+gcc -shared -fPIC -O2 -Wall -o build/libole32.so stubs/ole32.c
 
 # The app (stand-in), raw-deflated as Installer.ExtractPayload reads it.
 dotnet build stubs/PritaLix -c Release -o build/PritaLix

@@ -156,7 +156,7 @@ internal static class Installer
     {
         if (!create) { DeleteFile(linkPath); return; }
         string? parent = Path.GetDirectoryName(linkPath);
-        if (parent != null) Directory.CreateDirectory(parent);
+        if (!string.IsNullOrEmpty(parent)) Directory.CreateDirectory(parent);
         ShellLink.Create(
             linkPath: linkPath,
             targetPath: ExeIn(dir),
