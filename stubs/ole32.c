@@ -101,9 +101,7 @@ static HRESULT set(Link *link, int which, const uint16_t *value)
 
 static HRESULT not_implemented(void) { return E_NOTIMPL; }
 
-static HRESULT link_query(Link *self, const GUID *iid, void **out) { return query(self, iid, out); }
 static uint32_t link_add_ref(Link *self) { return ++self->refs; }
-static uint32_t link_release(Link *self) { return release(self); }
 static HRESULT set_description(Link *self, const uint16_t *s) { return set(self, DESCRIPTION, s); }
 static HRESULT set_working_directory(Link *self, const uint16_t *s) { return set(self, WORKING_DIRECTORY, s); }
 static HRESULT set_arguments(Link *self, const uint16_t *s) { return set(self, ARGUMENTS, s); }
@@ -138,7 +136,7 @@ static HRESULT save(void *self, const uint16_t *fileName, int remember)
 #define NI ((void *)not_implemented)
 
 static void *shell_link_methods[] = {
-    link_query, link_add_ref, link_release,
+    query, link_add_ref, release,
     NI /* GetPath */, NI /* GetIDList */, NI /* SetIDList */, NI /* GetDescription */,
     set_description, NI /* GetWorkingDirectory */, set_working_directory,
     NI /* GetArguments */, set_arguments, NI /* GetHotkey */, NI /* SetHotkey */,
