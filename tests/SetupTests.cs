@@ -21,7 +21,7 @@ public class SetupTests : IDisposable
     private readonly string work = Directory.CreateDirectory(
         Path.Combine(Path.GetTempPath(), "PritaLix-test-" + Guid.NewGuid().ToString("N"))).FullName;
     private string App => Path.Combine(work, "app");
-    private string Exe => Path.Combine(App, "PritaLix.exe");
+    private string Exe => Installer.ExeIn(App);
 
     public void Dispose() => Directory.Delete(work, recursive: true);
 
