@@ -118,12 +118,11 @@ internal static class Installer
     /// </summary>
     private static void ExtractPayload(string targetPath)
     {
-        // Prefer a payload file that sits next to the setup program (easy to
-        // swap in a new build); otherwise use the copy baked in at build time.
+        // Use the copy baked in at build time; a payload file that sits next
+        // to the setup program serves only a build without one.
         string beside = Path.Combine(AppContext.BaseDirectory, "payload", "PritaLix.exe.deflate");
-        Stream? source = File.Exists(beside)
-            ? File.OpenRead(beside)
-            : Assembly.GetExecutingAssembly().GetManifestResourceStream(PayloadResource);
+        Stream? source = Assembly.GetExecutingAssembly().GetManifestResourceStream(PayloadResource)
+            ?? (File.Exists(beside) ? File.OpenRead(beside) : null);
         if (source == null)
             throw new InvalidOperationException(
                 "Installer payload is missing (rebuild with build.ps1).");

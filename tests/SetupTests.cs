@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -62,7 +63,13 @@ public class SetupTests : IDisposable
     [Fact]
     public void SilentInstallWritesTheAppLinksAndUninstallEntry()
     {
-        Assert.Equal(0, Setup("/S", "/desktop", $"/dir={App}"));
+        // A payload file beside setup does not replace the embedded app.
+        string beside = Directory.CreateDirectory(Path.Combine(Build, "payload")).FullName;
+        using (var file = File.Create(Path.Combine(beside, "PritaLix.exe.deflate")))
+        using (var deflate = new DeflateStream(file, CompressionMode.Compress))
+            deflate.Write(new byte[] { 1, 2, 3 }, 0, 3);
+        try { Assert.Equal(0, Setup("/S", "/desktop", $"/dir={App}")); }
+        finally { Directory.Delete(beside, recursive: true); }
 
         Assert.Equal(File.ReadAllBytes(Path.Combine(Build, "PritaLix", "PritaLix.exe")), File.ReadAllBytes(Exe));
         foreach (string link in new[] { Path.Combine(work, "Programs", "PritaLix.lnk"), Path.Combine(work, "PritaLix.lnk") }) {
