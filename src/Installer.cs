@@ -198,7 +198,8 @@ internal static class Installer
                 try {
                     string? path = running.MainModule?.FileName;
                     if (path != null &&
-                        !path.StartsWith(dir, StringComparison.OrdinalIgnoreCase)) continue;
+                        !path.StartsWith(dir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
+                                         + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
                     any = true;
                     running.Kill();
                     running.WaitForExit(5000);
