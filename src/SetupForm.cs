@@ -31,7 +31,7 @@ internal sealed class SetupForm : Form
     private void BuildUi()
     {
         SuspendLayout();
-        Text = $"PritaLix Setup";
+        Text = "PritaLix Setup";
         ClientSize = new Size(560, 356);
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
@@ -159,14 +159,14 @@ internal sealed class SetupForm : Form
         }
 
         SetWorking(true);
-        var report = new Progress<string>(message => status.Text = message);
+        IProgress<string> report = new Progress<string>(message => status.Text = message);
         try {
             bool desktop = desktopChk.Checked;
             await Task.Run(() =>
                 Installer.Install(dir, desktopShortcut: desktop, startMenuShortcut: true,
                                   report: message => {
                                       Installer.Log(message);
-                                      ((IProgress<string>)report).Report(message);
+                                      report.Report(message);
                                   }));
 
             working = false;
