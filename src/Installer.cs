@@ -192,14 +192,15 @@ internal static class Installer
     /// </summary>
     private static void StopApp(string dir)
     {
+        string dirPrefix = dir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
+                           + Path.DirectorySeparatorChar;
         for (int pass = 0; pass < 3; pass++) {
             bool any = false;
             foreach (var running in Process.GetProcessesByName("PritaLix")) {
                 try {
                     string? path = running.MainModule?.FileName;
                     if (path != null &&
-                        !path.StartsWith(dir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
-                                         + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
+                        !path.StartsWith(dirPrefix, StringComparison.OrdinalIgnoreCase)) continue;
                     any = true;
                     running.Kill();
                     running.WaitForExit(5000);
